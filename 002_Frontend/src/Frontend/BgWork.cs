@@ -114,6 +114,7 @@ namespace Vt900FirmwareUpdate {
             }
             else {
                 _ = MessageBox.Show("Too many compatible devices detected.\n\nDisconnect extra devices.\n\nOnly one compatible device may be connected during firmware update.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Error.Instance.FlagError();
             }
         }
 
