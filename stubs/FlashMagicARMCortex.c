@@ -16,13 +16,13 @@
 #include <time.h>
 #include <unistd.h>
 
-#define OK 0
-#define ISBLANK 1
-#define NOTBLANK 2
-#define CANCELLED 3
-#define READ_FAILED 4
-#define NOT_FOUND 5
-#define NOT_VALID_USER_CODE 6
+#define OK 1
+#define ISBLANK 2
+#define NOTBLANK 3
+#define CANCELLED -20
+#define READ_FAILED -8
+#define NOT_FOUND -2
+#define NOT_VALID_USER_CODE -17
 #define FAIL -1
 
 #define BANK (512 * 1024)

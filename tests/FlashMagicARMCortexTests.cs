@@ -94,6 +94,8 @@ public class FlashMagicARMCortexTests : IDisposable {
         Assert.NotEqual(all, fm.ReadCRC());
         fm.ErasePages(new[] { 0, -1 }, 1, Continue, null);
         Assert.Equal(0x200u, fm.BlankCheck(0, 0x7FFFF).FirstNonBlankAddress);
+        fm.Erase(EraseTypes.EraseChip, new int[128], 1, null, null, "");
+        Assert.Equal(BlankCheckStatus.IsBlank, fm.BlankCheck(0, 0x7FFFF).Status);
     }
 
     [Fact]

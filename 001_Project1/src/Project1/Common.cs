@@ -24,17 +24,17 @@ namespace ALRILIX.FlashMagic.Common
 
     public enum Errors
     {
-        OK = 0,
-        ISBLANK = 1,
-        NOTBLANK = 2
+        OK = 1,
+        ISBLANK = 2,
+        NOTBLANK = 3
     }
 
     public static class FMErrors
     {
-        public const int FMERR_OP_CANCELLED = 3;
-        public const int FMERR_READ_FAILED = 4;
-        public const int FMERR_DEVICE_NOT_FOUND = 5;
-        public const int FMERR_NOT_VALID_USER_CODE = 6;
+        public const int FMERR_OP_CANCELLED = -20;
+        public const int FMERR_READ_FAILED = -8;
+        public const int FMERR_DEVICE_NOT_FOUND = -2;
+        public const int FMERR_NOT_VALID_USER_CODE = -17;
     }
 
     public class FMException : Exception
