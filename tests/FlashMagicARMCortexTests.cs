@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using ALRILIX.FlashMagic.ARMCortex;
@@ -52,6 +53,12 @@ public class FlashMagicARMCortexTests : IDisposable {
         Assert.Equal(-1, Error(() => fm.ReadSignature()));
         Assert.Equal(new[] { "connect", "read_signature", "select_device", "activate_flash_bank", "read_signature" },
             File.ReadAllLines(log).Take(5));
+
+        // each call's result is the engine's own: the wrapper keeps no memory of it
+        long before = Process.GetCurrentProcess().WorkingSet64;
+        for (int i = 0; i < 200000; i++)
+            fm.Version();
+        Assert.InRange(Process.GetCurrentProcess().WorkingSet64 - before, long.MinValue, 50000000);
     }
 
     [Fact]

@@ -257,7 +257,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         // Define the FM Interface
         public string Version()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_version();
 
             RESULTS results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -273,7 +273,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public string LongVersion()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_longversion();
 
             RESULTS results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -297,7 +297,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
             COMOptions options = (COMOptions)Optns;
 
             IntPtr opts = Marshal.AllocHGlobal(Marshal.SizeOf(options));
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             
             Marshal.StructureToPtr(options, opts, true);
@@ -342,7 +342,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void SelectDevice(Devices Device, UInt32 FlashBank)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_select_device(Device, FlashBank);
 
             RESULTS results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -357,7 +357,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public string ReadSignature()
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_read_signature();
             RESULTS results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
 
@@ -373,7 +373,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void Erase(EraseTypes Mode, int[] Blocks, int ProtectISP, PROGRESSFUNC Progress, object CallbackParam, string Path)
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ProgressCallbackHandler = Progress;
             this.CallbackParam = CallbackParam;
@@ -394,7 +394,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
             ProgrammingFinishingOptions FinishOpt, ProgrammingOptions Options, PROGRESSFUNC Progress, object CallbackParam)
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ProgressCallbackHandler = Progress;
             this.CallbackParam = CallbackParam;
@@ -414,7 +414,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
             ProgrammingFinishingOptions FinishOpt, ProgrammingOptions Options, PROGRESSFUNC Progress, object CallbackParam)
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             int TaskNum = 0;
             if (Tasks != null)
@@ -440,7 +440,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
             ProgrammingFinishingOptions FinishOpt, ProgrammingOptions Options, PROGRESSFUNC Progress, object CallbackParam)
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             int TaskNum = 0;
             if (Tasks != null)
@@ -464,7 +464,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void Verify(string Path, int IgnoreChecksumLocs, PROGRESSFUNC Progress, object CallbackParam)
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ProgressCallbackHandler = Progress;
             this.CallbackParam = CallbackParam;
@@ -482,7 +482,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public int[] ReadSecurityBits()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             int[] Bits = new int[96];
             ptr = fm_read_security_bits();
 
@@ -503,7 +503,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ProgramSecurityBits(int[] Bits)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_program_security_bits(Bits);
 
             RESULTS results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -517,7 +517,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public BlankCheckResult BlankCheck(UInt32 Start, UInt32 End)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_blank_check(Start, End);
 
             RESULTS results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -545,7 +545,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void ReadData(UInt32 Start, UInt32 End, string Path, PROGRESSFUNC Progress, object CallbackParam)
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ProgressCallbackHandler = Progress;
             this.CallbackParam = CallbackParam;
@@ -563,7 +563,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public BootVectorStatusByte ReadBootVectorStatusByte()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_read_boot_vector_status_byte();
 
@@ -586,7 +586,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void EraseBootVectorStatusByte()
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_erase_boot_vector_status_byte();
 
@@ -601,7 +601,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ProgramBootVector(UInt32 Value)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_program_boot_vector((int)Value);
 
@@ -617,7 +617,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ProgramStatusByte(byte Value)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_program_status_byte(Value);
 
@@ -633,7 +633,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void ReadDataToBuffer(UInt32 Start, UInt32 End, byte[] Buffer, PROGRESSFUNC Progress, object CallbackParam)
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ProgressCallbackHandler = Progress;
             this.CallbackParam = CallbackParam;
@@ -652,7 +652,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void Reset(ResetTypes Type, UInt32 Address, ResetOptions Options, UInt16 CloseDelay)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             UInt32 OptIntf = (UInt32)Options + ((UInt32)CloseDelay << 16);
             ptr = fm_reset(Type, Address, OptIntf);
@@ -668,7 +668,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void SelectDebugMode(DebugModes Mode, string Path)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_select_debug_mode(Mode, Path);
 
             RESULTS results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -683,7 +683,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void StartBootloader(string ComPortName, int Baudrate, string Command, int HalfDuplex, int Brk, 
             Interfaces InterfaceType, string InterfaceSerialNumber)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_start_bootloader(ComPortName, Baudrate, Command, HalfDuplex, Brk, (int)InterfaceType, InterfaceSerialNumber);
 
@@ -698,7 +698,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public byte ReadClocksBit()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_read_clocks_bit();
 
@@ -717,7 +717,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ProgramClocksBit()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_program_clocks_bit();
 
@@ -733,7 +733,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public uint ReadConfiguration()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_read_configuration();
 
@@ -750,7 +750,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ProgramConfiguration(UInt32 Configuration)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_program_configuration(Configuration);
 
@@ -766,7 +766,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ClearConfigurationProtection()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_clear_configuration_protection();
 
@@ -781,7 +781,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ErasePages(int[] Pages, int ProtectISP, PROGRESSFUNC Progress, object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ProgressCallbackHandler = Progress;
             this.CallbackParam = CallbackParam;
@@ -799,7 +799,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public UInt32 ReadCRC(UInt32 Block)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_read_crc(Block);
 
@@ -816,7 +816,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public UInt32 ReadCRC()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_read_crc(Convert.ToUInt32(EraseTypes.AllFlashSector));
 
@@ -833,7 +833,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public byte[] ReadMISR(UInt32 Block)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             byte[] Buffer = new byte[16];
 
             ptr = fm_read_misr(Block);
@@ -856,7 +856,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public byte[] ReadMISR()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             byte[] Buffer = new byte[16];
 
             ptr = fm_read_misr(Convert.ToUInt32(EraseTypes.AllFlashSector));
@@ -879,7 +879,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void CancelAutobaud()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_cancelautobaud();
 
@@ -894,7 +894,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void SetPassword(byte[] Password, int PasswordLength)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_set_password(Password, PasswordLength);
 
@@ -915,7 +915,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ResetPassword()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_reset_password();
 
@@ -930,7 +930,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void VerifyPassword(byte[] Password, int PasswordLength)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_verify_password(Password, PasswordLength);
 
@@ -956,7 +956,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void EnableSoftICE()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_enable_softice();
 
@@ -972,7 +972,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ProgramAdditionalSecurityBits(int[] Bits)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_program_addl_security_bits(Bits);
 
             RESULTS results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -986,7 +986,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void EraseAdditionalSecurityBits()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_erase_addl_security_bits();
 
             RESULTS results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -1000,7 +1000,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public int[] ReadAdditionalSecurityBits()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             int[] Bits = new int[3];
             ptr = fm_read_addl_security_bits();
 
@@ -1022,7 +1022,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void UpdateBootloader(string Path, PROGRESSFUNC Progress, object CallbackParam)
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ProgressCallbackHandler = Progress;
             this.CallbackParam = CallbackParam;
@@ -1043,7 +1043,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
             Interfaces InterfaceType, string InterfaceSerialNumber)
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_raw_connect(ComPortName, Baudrate, Configuration,
                 (int)InterfaceType, InterfaceSerialNumber);
@@ -1061,7 +1061,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void RawDisconnect()
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_raw_disconnect();
 
             RESULTS results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -1077,7 +1077,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void RawTransmit(byte[] Buffer, UInt32 BytesToWrite)
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_raw_transmit(Buffer, BytesToWrite);
 
@@ -1094,7 +1094,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void RawReceive(byte[] Buffer, UInt32 BytesToRead, out UInt32 BytesRead)
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_raw_receive(Buffer, BytesToRead, out BytesRead);
 
@@ -1111,7 +1111,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void RawCancelReceive()
         {
 
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_raw_cancelreceive();
 
@@ -1127,7 +1127,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public string BootloaderVersion()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_bootloader_version();
 
@@ -1144,7 +1144,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public string SerialNumber()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_serial_number();
 
@@ -1161,7 +1161,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public int[] ReadEEPROMSecurityBits()
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             int[] Bits = new int[96];
             ptr = fm_read_eeprom_security_bits();
 
@@ -1182,7 +1182,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ProgramEEPROMSecurityBits(int[] Bits)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_program_eeprom_security_bits(Bits);
 
             RESULTS results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -1197,7 +1197,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void EraseEEPROMPages(int[] Pages, PROGRESSFUNC Progress, object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ProgressCallbackHandler = Progress;
             this.CallbackParam = CallbackParam;
@@ -1217,7 +1217,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public UInt32 ReadEEPROMCRC(UInt32 Page)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
 
             ptr = fm_read_eeprom_crc(Page);
 
@@ -1235,7 +1235,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
         public void ProgramEEPROM(string Path, int Checksums, int Fill, byte FillByte, 
             string JITCmd, string JITOptions, int JITTimeout, PROGRESSFUNC Progress, object CallbackParam)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ProgressCallbackHandler = Progress;
             this.CallbackParam = CallbackParam;
             ptr = fm_program_eeprom(Path, Checksums, Fill, FillByte, JITCmd, JITOptions, JITTimeout, InternalProgressCallbackHandler, IntPtr.Zero);
@@ -1252,7 +1252,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ActivateFlashBank(UInt32 FlashBank)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_activate_flash_bank((int)FlashBank);
 
             RESULTS Results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -1266,7 +1266,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ProgramEEPROMFromBuffer(byte[] Buffer, UInt32 EEPROMAddress, UInt32 Length)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_program_eeprom_from_buffer(Buffer, EEPROMAddress, Length);
 
             RESULTS Results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -1280,7 +1280,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ReadEEPROMToBuffer(byte[] Buffer, UInt32 EEPROMAddress, UInt32 Length)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_read_eeprom_to_buffer(Buffer, EEPROMAddress, Length);
 
             RESULTS Results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -1294,7 +1294,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ProgramFAIMFromBuffer(byte[] Buffer, UInt32 Length)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_program_faim_from_buffer(Buffer, Length);
 
             RESULTS Results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
@@ -1308,7 +1308,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
 
         public void ReadFAIMToBuffer(byte[] Buffer, UInt32 Length)
         {
-            IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(new RESULTS()));
+            IntPtr ptr;
             ptr = fm_read_faim_to_buffer(Buffer, Length);
 
             RESULTS Results = (RESULTS)Marshal.PtrToStructure(ptr, typeof(RESULTS));
