@@ -2,8 +2,9 @@
  * A plain model, not Flash Magic: it keeps one connection and the chip's flash banks, EEPROM, FAIM,
  * protection bits and password in memory, reads Intel HEX files, and takes the time the connection's
  * baud rate gives (10 bits a byte) to write and read. connect, start_bootloader and the raw calls do
- * real I/O on the named port (a serial port or pseudo-terminal). Project1.csproj builds it with gcc.
- * Result codes agree with ALRILIX.FlashMagic.Common (Errors, FMErrors); -1 is any other error.
+ * real I/O on the named port (a serial port or pseudo-terminal). ALRILIX.FlashMagic.ARMCortex.csproj
+ * builds it with gcc. Result codes agree with ALRILIX.FlashMagic.Common (Errors, FMErrors); -1 is any
+ * other error.
  * Page lists (erase_pages, erase_eeprom_pages) are page numbers ended by -1. */
 #include <ctype.h>
 #include <errno.h>
