@@ -317,7 +317,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
                 throw LastError;
             }
 
-            return ((int)results.data[0] << 24 | (int)results.data[1] << 16 | (int)results.data[2] << 8 | results.data[3]);
+            return (results.data[0] << 24 | results.data[1] << 16 | results.data[2] << 8 | results.data[3]);
         }
 
 
@@ -811,7 +811,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
                 throw LastError;
             }
 
-            return (UInt32)((UInt32)results.data[0] << 24 | (UInt32)results.data[1] << 16 | (UInt32)results.data[2] << 8 | (UInt32)results.data[3]);
+            return ((UInt32)results.data[0] << 24 | (UInt32)results.data[1] << 16 | (UInt32)results.data[2] << 8 | results.data[3]);
         }
 
         public UInt32 ReadCRC()
@@ -828,7 +828,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
                 throw LastError;
             }
 
-            return (UInt32)((UInt32)results.data[0] << 24 | (UInt32)results.data[1] << 16 | (UInt32)results.data[2] << 8 | (UInt32)results.data[3]);
+            return ((UInt32)results.data[0] << 24 | (UInt32)results.data[1] << 16 | (UInt32)results.data[2] << 8 | results.data[3]);
         }
 
         public byte[] ReadMISR(UInt32 Block)
@@ -1229,7 +1229,7 @@ namespace ALRILIX.FlashMagic.ARMCortex
                 throw LastError;
             }
 
-            return (UInt32)((UInt32)results.data[0] << 24 | (UInt32)results.data[1] << 16 | (UInt32)results.data[2] << 8 | (UInt32)results.data[3]);
+            return ((UInt32)results.data[0] << 24 | (UInt32)results.data[1] << 16 | (UInt32)results.data[2] << 8 | results.data[3]);
         }
 
         public void ProgramEEPROM(string Path, int Checksums, int Fill, byte FillByte, 

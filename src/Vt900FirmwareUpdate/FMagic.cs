@@ -216,7 +216,7 @@ namespace Vt900FirmwareUpdate {
                     times = (float)(programSize - Value) / programSize;
                     times /= steps;
                     if (times > 0 && times < 0.01) {
-                        times = (float)0.01;
+                        times = 0.01f;
                     }
                     BgWork.Instance.backgroundWorker.ReportProgress(Convert.ToInt32(times * 100));
                     System.Diagnostics.Debug.WriteLine("Programming " + (times * 100).ToString() + "%");

@@ -107,11 +107,11 @@ namespace Vt900FirmwareUpdate {
                 }
             }
             else {
-                myFtdiDevice.SetBitMode((byte)0x50, (byte)0x20);
+                myFtdiDevice.SetBitMode(0x50, 0x20);
                 Thread.Sleep(500);
-                myFtdiDevice.SetBitMode((byte)0x54, (byte)0x20);
+                myFtdiDevice.SetBitMode(0x54, 0x20);
                 Thread.Sleep(time);
-                myFtdiDevice.SetBitMode((byte)0x50, (byte)0x20);
+                myFtdiDevice.SetBitMode(0x50, 0x20);
 
                 myFtdiDevice.Close();
             }
@@ -131,15 +131,15 @@ namespace Vt900FirmwareUpdate {
                 }
             }
             else {
-                myFtdiDevice.SetBitMode((byte)0x50, (byte)0x20);
+                myFtdiDevice.SetBitMode(0x50, 0x20);
                 Thread.Sleep(50);
-                myFtdiDevice.SetBitMode((byte)0x51, (byte)0x20);
+                myFtdiDevice.SetBitMode(0x51, 0x20);
                 Thread.Sleep(500);
-                myFtdiDevice.SetBitMode((byte)0x55, (byte)0x20);
+                myFtdiDevice.SetBitMode(0x55, 0x20);
                 Thread.Sleep(50);
-                myFtdiDevice.SetBitMode((byte)0x51, (byte)0x20);
+                myFtdiDevice.SetBitMode(0x51, 0x20);
                 Thread.Sleep(500);
-                myFtdiDevice.SetBitMode((byte)0x50, (byte)0x20);
+                myFtdiDevice.SetBitMode(0x50, 0x20);
 
                 myFtdiDevice.Close();
             }
