@@ -27,7 +27,7 @@ namespace Vt900FirmwareUpdate {
         public TextBox txtFirmware { get; set; } = null;
         public TextBox txtUi { get; set; } = null;
 
-        private Boolean firstProgrammingCallingback = true;
+        private Boolean firstProgrammingCallback = true;
         private uint programSize = 0;
 
         private FMagic() {
@@ -36,7 +36,7 @@ namespace Vt900FirmwareUpdate {
         public static FMagic Instance { get { return instance; } }
 
         public void ResetVariableToStartup() {
-            firstProgrammingCallingback = true;
+            firstProgrammingCallback = true;
             programSize = 0;
         }
 
@@ -60,7 +60,7 @@ namespace Vt900FirmwareUpdate {
             comOptions.bootloaderpath = @"";
 
             try {
-                int status = FlashMagicCortex.Connect(comOptions);
+                FlashMagicCortex.Connect(comOptions);
                 return true;
             }
             catch (FMException ex) {
@@ -87,8 +87,8 @@ namespace Vt900FirmwareUpdate {
 
         public bool FMReadSignature() {
             try {
-                string signed = FlashMagicCortex.ReadSignature();
-                System.Diagnostics.Debug.WriteLine(signed);
+                string signature = FlashMagicCortex.ReadSignature();
+                System.Diagnostics.Debug.WriteLine(signature);
                 return true;
             }
             catch (FMException ex) {
@@ -185,9 +185,9 @@ namespace Vt900FirmwareUpdate {
             System.Diagnostics.Debug.WriteLine(Status.ToString() + " Value = " + Value.ToString() + " Value 2 = " + Value2.ToString() + " Callback = " + CallbackParam.ToString());
 
             //get size because passed in Value and Value2 are off by one
-            if (firstProgrammingCallingback && Value != 0) {
+            if (firstProgrammingCallback && Value != 0) {
                 programSize = Value;
-                firstProgrammingCallingback = false;
+                firstProgrammingCallback = false;
             }
 
             CalculateProgress((Operation)Status, Value);
