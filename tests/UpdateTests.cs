@@ -39,7 +39,13 @@ public class Window : IDisposable {
         DateTime deadline = DateTime.Now.AddMinutes(2);
         bool usable = false;
         while (DateTime.Now < deadline) {
-            Form box = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+            Form box;
+            try {
+                box = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+            }
+            catch (InvalidOperationException) {
+                continue; // a form opened or closed on another thread while the list was read
+            }
             if (box != null) {
                 messages.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
                 box.Invoke(new MethodInvoker(box.Close));
